@@ -60,6 +60,7 @@ static class Program
             // would already be in use.
             Migrate.FromEdge();
             Helper.Start();
+            if (Updater.CheckTrial()) return;
             Application.Run(new MainForm());
         }
     }
@@ -109,7 +110,9 @@ class MainForm : Form
             return;
         }
         Browser.Setup(web.CoreWebView2, this);
-        web.CoreWebView2.Navigate(new Uri(Path.Combine(Program.AppDir, "index.html")).AbsoluteUri);
+        Gate.Attach(web.CoreWebView2, this);
+        Updater.Attach(web.CoreWebView2, this);
+        await Gate.Open();
     }
 
     void LoadWindowBounds()
@@ -142,97 +145,5 @@ class MainForm : Form
         // restore goes back to the right size.
         var r = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
         try { File.WriteAllText(boundsFile, string.Join(",", r.X, r.Y, r.Width, r.Height, WindowState == FormWindowState.Maximized ? "max" : "")); } catch { }
-    }
-}
-
-static class Browser
-{
-    public static void Setup(CoreWebView2 core, Form form)
-    {
-        var s = core.Settings;
-        s.AreDevToolsEnabled = Program.Dev;
-        s.AreDefaultContextMenusEnabled = false;
-        s.AreBrowserAcceleratorKeysEnabled = Program.Dev;
-        s.IsStatusBarEnabled = false;
-        s.IsZoomControlEnabled = false;
-        s.IsPinchZoomEnabled = false;
-        s.IsSwipeNavigationEnabled = false;
-        s.IsGeneralAutofillEnabled = false;
-        s.IsPasswordAutosaveEnabled = false;
-
-        core.PermissionRequested += (sender, e) =>
-        {
-            // the allowed permissions; everything else is denied
-            var k = e.PermissionKind.ToString();
-            // Matches on enum names so the check compiles even with SDK versions that lack some of
-            // these values.
-            if (k == "Microphone" || k == "ClipboardRead" || k == "MultipleAutomaticDownloads"
-                || k == "WindowManagement" || k == "FileReadWrite")
-            {
-                e.State = CoreWebView2PermissionState.Allow;
-                // Saved in the profile so the page is not asked again on later runs.
-                e.SavesInProfile = true;
-            }
-            else e.State = CoreWebView2PermissionState.Deny;
-        };
-        core.NewWindowRequested += async (sender, e) =>
-        {
-            // A null Uri becomes empty, which is not http or https and opens an in-app popup.
-            var uri = e.Uri ?? "";
-            if (uri.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || uri.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            {
-                e.Handled = true; // real network pages leave the app, to the browser
-                try { Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); } catch { }
-                return;
-            }
-            // other windows stay inside the app
-            var deferral = e.GetDeferral();
-            var pop = new PopupForm(e.WindowFeatures);
-            pop.Show();
-            // Must use the same environment as the opener; WebView2 rejects a NewWindow from a
-            // different environment.
-            await pop.Web.EnsureCoreWebView2Async(Program.Env);
-            // Popups get the same settings and handlers, so windows they open follow the same
-            // rules.
-            Setup(pop.Web.CoreWebView2, pop);
-            e.NewWindow = pop.Web.CoreWebView2;
-            e.Handled = true;
-            deferral.Complete();
-        };
-        // window.close() only closes popups; the main window ignores it.
-        core.WindowCloseRequested += (sender, e) => { if (form is PopupForm) form.Close(); };
-        core.DocumentTitleChanged += (sender, e) =>
-        {
-            var t = core.DocumentTitle;
-            // File-URL titles appear before the page sets its own, so they are ignored.
-            if (!string.IsNullOrEmpty(t) && !t.StartsWith("file:")) form.Text = t;
-        };
-    }
-}
-
-class PopupForm : Form
-{
-    public readonly WebView2 Web = new WebView2();
-    public PopupForm(CoreWebView2WindowFeatures f)
-    {
-        Text = "Britetix";
-        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-        BackColor = Color.FromArgb(28, 28, 30);
-        StartPosition = FormStartPosition.Manual;
-        int w = (f != null && f.HasSize) ? (int)f.Width : 800;
-        int h = (f != null && f.HasSize) ? (int)f.Height : 420;
-        var pos = (f != null && f.HasPosition)
-            ? new Point((int)f.Left, (int)f.Top)
-            : Cursor.Position; // right where you clicked
-        // Page-requested sizes are clamped to a minimum of 360x200.
-        ClientSize = new Size(Math.Max(360, w), Math.Max(200, h));
-        Location = pos;
-        // A popup whose top-left corner lies off every screen is moved to the working area under
-        // the cursor.
-        if (!Screen.AllScreens.Any(s => s.WorkingArea.Contains(Location)))
-            Location = Screen.FromPoint(Cursor.Position).WorkingArea.Location;
-        Web.Dock = DockStyle.Fill;
-        Web.DefaultBackgroundColor = BackColor;
-        Controls.Add(Web);
     }
 }
