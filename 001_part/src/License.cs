@@ -18,7 +18,7 @@ using Microsoft.Win32;
 // The license key and the per-version pack keys (under a "packs" key) are held in a
 // machine-bound, DPAPI-sealed store file; pack keys arrive from a /pack POST.
 internal static class License {
-    const string Api = "https://license.example/api/";
+    static readonly string Api = Environment.GetEnvironmentVariable("BRITETIX_LICENSE_API") ?? "https://license.example/api/";
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     static string StoreFile { get { return Path.Combine(Program.DataDir, "license.dat"); } }
 
@@ -34,7 +34,8 @@ internal static class License {
         } catch {}
         // The hash also covers the user SID, so another Windows login on the same PC gets a
         // different id: 64 lowercase hex characters.
-        string user = WindowsIdentity.GetCurrent().User.Value;
+        string user = Environment.UserName;
+        try { user = WindowsIdentity.GetCurrent().User.Value; } catch {}
         using (SHA256 h = SHA256.Create())
             return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes("britetix|" + id + "|" + user))).Replace("-", "").ToLowerInvariant();
     }

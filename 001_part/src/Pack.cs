@@ -17,7 +17,7 @@ static class Pack {
     static byte[] box;
     static Dictionary<string, KeyValuePair<int, int>> index;
 
-    public static string File { get { return System.IO.Path.Combine(Program.AppDir, "Volanian.pack"); } }
+    public static string File { get { return System.IO.Path.Combine(Program.AppDir, "Britetix.pack"); } }
     /// <summary>
     /// In disk mode this reports open even with no box loaded.
     /// </summary>
@@ -35,9 +35,9 @@ static class Pack {
             // GetFullPath resolves "..", so a URL that climbs out of the folder fails the prefix
             // test below.
             string loc = System.IO.Path.GetFullPath(new Uri(u).LocalPath);
-            string root = System.IO.Path.GetFullPath(Program.AppDir).TrimEnd('\\') + "\\";
+            string root = System.IO.Path.GetFullPath(Program.AppDir).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             // Matches the root itself, with or without a trailing separator.
-            if (string.Equals(loc + "\\", root, StringComparison.OrdinalIgnoreCase)) return "";
+            if (string.Equals(loc + System.IO.Path.DirectorySeparatorChar, root, StringComparison.OrdinalIgnoreCase)) return "";
             return loc.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? loc.Substring(root.Length).Replace('\\', '/') : null;
         } catch { return null; }
     }

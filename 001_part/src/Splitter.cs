@@ -67,8 +67,8 @@ internal static class Splitter {
 
     public const long ModelSize = 316446953;
     const string ModelSha256 = "8c5d5e2da1f27050240bb80236673307ee3b40d4b064066d9350f4d64bfd544d";
-    const string ModelUrl = "https://huggingface.co/StemSplitio/htdemucs-ft-vocals-onnx/resolve/2ef0d757d3e226d0da85fb8c71514f464fcabdd0/htdemucs_ft_vocals.onnx";
-    const string DefaultModelUrl = ModelUrl;
+    static readonly string ModelUrl = Environment.GetEnvironmentVariable("BRITETIX_MODEL_URL") ?? DefaultModelUrl;
+    const string DefaultModelUrl = "https://huggingface.co/StemSplitio/htdemucs-ft-vocals-onnx/resolve/2ef0d757d3e226d0da85fb8c71514f464fcabdd0/htdemucs_ft_vocals.onnx";
     /// <summary>
     /// 1,677,721,600 bytes is 1600 MiB.
     /// </summary>

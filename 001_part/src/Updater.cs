@@ -19,8 +19,8 @@ using Microsoft.Web.WebView2.Core;
 /// changes - songs and settings live elsewhere and are never touched.
 /// </summary>
 static class Updater {
-    static readonly string ManifestUrl = "https://updates.example/download/version.json";
-    const string Site = "https://updates.example/";
+    static readonly string Site = Environment.GetEnvironmentVariable("BRITETIX_UPDATES") ?? "https://updates.example/";
+    static readonly string ManifestUrl = Site + "download/version.json";
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
     // Public key for update signatures.
@@ -535,7 +535,7 @@ static class Updater {
 
     static bool RollBack(string version) {
         var oldFile = Path.Combine(UpdatesDir, "old.txt");
-        var appBase = Path.GetFullPath(Program.AppDir).TrimEnd('\\') + "\\";
+        var appBase = Path.GetFullPath(Program.AppDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var keep = new List<string>();
         bool exe = false;
         if (File.Exists(oldFile)) foreach (var p in File.ReadAllLines(oldFile)) {
@@ -603,7 +603,7 @@ static class Updater {
         try {
             var oldFile = Path.Combine(UpdatesDir, "old.txt");
             if (File.Exists(oldFile)) {
-                var appBase = Path.GetFullPath(Program.AppDir).TrimEnd('\\') + "\\";
+                var appBase = Path.GetFullPath(Program.AppDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 var keep = new List<string>();
                 foreach (var p in File.ReadAllLines(oldFile))
                     try {
