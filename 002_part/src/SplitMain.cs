@@ -111,8 +111,8 @@ static class SplitMain {
     static extern bool TerminateProcess(IntPtr process, uint exitCode);
     static void Quit(uint code) {
         Console.Out.Flush();
-        TerminateProcess(GetCurrentProcess(), code);
-        // Reached only if TerminateProcess returned.
+        try { TerminateProcess(GetCurrentProcess(), code); } catch { }
+        // Reached only if TerminateProcess returned or isn't there (Mono).
         Environment.Exit((int)code);      // fallback if TerminateProcess failed
     }
     // If the parent dies without getting to stop us, a background thread waiting on it ends this
@@ -122,7 +122,9 @@ static class SplitMain {
         try { p = Process.GetProcessById(pid); }
         catch { Quit(3); return; }     // already gone
         var thread = new System.Threading.Thread(() => {
-            try { p.WaitForExit(); } catch { }
+            // Mono can't wait on a process it didn't start, so there the lookup is repeated until
+            // it fails.
+            try { while (!p.WaitForExit(1000)) { System.Threading.Thread.Sleep(1000); Process.GetProcessById(pid); } } catch { }
             Quit(3);                          // 3 = parent gone
         }) { IsBackground = true };
         thread.Start();
