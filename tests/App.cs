@@ -225,3 +225,68 @@ public abstract class AppTest : IDisposable
     protected AppTest() { App.Fresh(); }
     public virtual void Dispose() { App.Fresh(); }
 }
+
+/// Test clips and the voice model as a finished download leaves it.
+static class Audio
+{
+    /// A PCM clip of two tones; values holds its samples as the engine reads them, interleaved.
+    public static byte[] Wav(int rate, int channels, int bits, int frames, out float[] values)
+    {
+        int size = bits / 8;
+        var data = new byte[frames * channels * size];
+        values = new float[frames * channels];
+        for (int i = 0; i < values.Length; i++)
+        {
+            int v = (int)(Math.Sin(i * (0.01 + i % channels * 0.003)) * (1 << (bits - 3)));
+            values[i] = v / (float)(1 << (bits - 1));
+            for (int b = 0; b < size; b++) data[i * size + b] = (byte)(v >> (8 * b));
+        }
+        var w = new MemoryStream();
+        var o = new BinaryWriter(w);
+        o.Write(Encoding.ASCII.GetBytes("RIFF")); o.Write(36 + data.Length); o.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+        o.Write(16); o.Write((short)1); o.Write((short)channels); o.Write(rate); o.Write(rate * channels * size);
+        o.Write((short)(channels * size)); o.Write((short)bits); o.Write(Encoding.ASCII.GetBytes("data")); o.Write(data.Length);
+        o.Write(data);
+        return w.ToArray();
+    }
+
+    /// The samples of a 32-bit float WAV as the engine writes it, and its channels and rate.
+    public static float[] Read(string path, out int channels, out int rate)
+    {
+        byte[] b = File.ReadAllBytes(path);
+        channels = BitConverter.ToInt16(b, 22);
+        rate = BitConverter.ToInt32(b, 24);
+        var f = new float[(b.Length - 44) / 4];
+        Buffer.BlockCopy(b, 44, f, 0, f.Length * 4);
+        return f;
+    }
+
+    public static void Near(double expected, double actual, double by = 1e-5)
+    {
+        Assert.True(Math.Abs(expected - actual) < by, actual + " isn't " + expected);
+    }
+
+    public const string ModelSha256 = "8c5d5e2da1f27050240bb80236673307ee3b40d4b064066d9350f4d64bfd544d";
+    public static string ModelFile { get { return Path.Combine(Program.DataDir, "models", "htdemucs_ft_vocals.onnx"); } }
+
+    /// The stand-in model padded to the real model's size with one unknown protobuf field (a
+    /// sparse run of zeros), or when loadable is false, zeros alone; then the ".ok" marker.
+    public static void PlaceModel(bool loadable)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ModelFile));
+        using (var f = File.Create(ModelFile))
+        {
+            if (loadable)
+            {
+                byte[] m = File.ReadAllBytes(Path.Combine(App.Dir, "stand-in-vocals.onnx"));
+                f.Write(m, 0, m.Length);
+                long rest = Splitter.ModelSize - m.Length - 2 - 5;   // field 1000's tag, a 5-byte length
+                f.Write(new byte[] { 0xC2, 0x3E }, 0, 2);
+                for (int i = 0; i < 5; i++) f.WriteByte((byte)((rest >> (7 * i)) & 0x7F | (i < 4 ? 0x80 : 0)));
+            }
+            f.SetLength(Splitter.ModelSize);
+        }
+        var fi = new FileInfo(ModelFile);
+        File.WriteAllText(ModelFile + ".ok", ModelSha256 + " " + fi.Length + " " + fi.LastWriteTimeUtc.Ticks);
+    }
+}
