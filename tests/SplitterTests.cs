@@ -6,6 +6,16 @@ public class SplitterTests : AppTest
 {
     string Part { get { return Audio.ModelFile + ".part"; } }
 
+    /// begin, then the page fills the input buffer with the clip
+    static void Begin(int id, byte[] wav)
+    {
+        string clip = Path.Combine(Program.DataDir, "clip.wav");
+        File.WriteAllBytes(clip, wav);
+        App.Page(new { type = "split", cmd = "begin", id, bytes = wav.Length });
+        App.Wait("buffer ReadWrite " + wav.Length);
+        App.Page("fill " + clip);
+    }
+
     [Fact]
     public void Download_ResumesWithRange_DamagedFileDeleted_CancelAndStatus()
     {
@@ -56,13 +66,10 @@ public class SplitterTests : AppTest
     {
         float[] x;
         byte[] wav = Audio.Wav(44100, 2, 16, 100000, out x);
-        string input = Path.Combine(Program.DataDir, "clip.wav"), output = Path.Combine(Program.DataDir, "voice.wav");
-        File.WriteAllBytes(input, wav);
+        string output = Path.Combine(Program.DataDir, "voice.wav");
         Audio.PlaceModel(true);
         App.OpenApp();
-        App.Page(new { type = "split", cmd = "begin", id = 7, bytes = wav.Length });
-        App.Wait("buffer ReadWrite " + wav.Length);
-        App.Page("fill " + input);
+        Begin(7, wav);
         App.Page(new { type = "split", cmd = "run", id = 7, hq = false, seconds = 2.3 });
         App.Wait("\"cmd\":\"device\"");
         App.Wait("\"cmd\":\"progress\"");
@@ -81,12 +88,9 @@ public class SplitterTests : AppTest
     {
         float[] x;
         byte[] wav = Audio.Wav(44100, 2, 16, 44100 * 60, out x);
-        File.WriteAllBytes(Path.Combine(Program.DataDir, "clip.wav"), wav);
         Audio.PlaceModel(true);
         App.OpenApp();
-        App.Page(new { type = "split", cmd = "begin", id = 8, bytes = wav.Length });
-        App.Wait("buffer ReadWrite");
-        App.Page("fill " + Path.Combine(Program.DataDir, "clip.wav"));
+        Begin(8, wav);
         App.Page(new { type = "split", cmd = "run", id = 8, seconds = 60 });
         App.Page(new { type = "split", cmd = "cancel", id = 8 });
         App.Wait("{\"id\":8,\"type\":\"split\",\"cmd\":\"cancelled\"}");
@@ -98,12 +102,9 @@ public class SplitterTests : AppTest
     {
         float[] x;
         byte[] wav = Audio.Wav(44100, 1, 16, 1000, out x);
-        File.WriteAllBytes(Path.Combine(Program.DataDir, "clip.wav"), wav);
         Audio.PlaceModel(false);
         App.OpenApp();
-        App.Page(new { type = "split", cmd = "begin", id = 9, bytes = wav.Length });
-        App.Wait("buffer ReadWrite");
-        App.Page("fill " + Path.Combine(Program.DataDir, "clip.wav"));
+        Begin(9, wav);
         App.Page(new { type = "split", cmd = "run", id = 9, seconds = 1 });
         Assert.Contains("couldn’t be loaded", App.Wait("\"cmd\":\"error\"", 60000));
         Assert.False(File.Exists(Audio.ModelFile + ".ok"));
