@@ -41,8 +41,8 @@ namespace Microsoft.Web.WebView2.WinForms {
             while ((line = Console.In.ReadLine()) != null) {
                 CoreWebView2 v;
                 lock (views) v = views.LastOrDefault(x => !x.View.IsDisposed);
-                if (v == null || line.Trim() == "") continue;
                 string l = line.Trim();
+                if (v == null || l == "") continue;
                 try {
                     v.View.BeginInvoke(new Action(() => {
                         try { v.Play(l); } catch (Exception e) { CoreWebView2.Say("error " + e.Message); }
