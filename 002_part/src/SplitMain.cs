@@ -269,10 +269,11 @@ sealed class Model : IDisposable {
         if (!File.Exists(modelPath))
             throw new Exception("The voice model isn't downloaded yet.");
 
-        var so = new SessionOptions();
-        so.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
-        if (SplitMain.Threads > 0) so.IntraOpNumThreads = SplitMain.Threads;
-        session = new InferenceSession(modelPath, so);
+        using (var so = new SessionOptions()) {
+            so.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
+            if (SplitMain.Threads > 0) so.IntraOpNumThreads = SplitMain.Threads;
+            session = new InferenceSession(modelPath, so);
+        }
         inName = session.InputMetadata.Keys.First();
         outName = session.OutputMetadata.Keys.First();
         var md = session.InputMetadata[inName].Dimensions;
