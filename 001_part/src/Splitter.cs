@@ -481,9 +481,10 @@ internal static class Splitter {
 
         string voice = Path.Combine(j.Dir, "voice.wav");
         if (code == 0 && File.Exists(voice)) {
+            CoreWebView2SharedBuffer outBuf = null;
             try {
                 long n = new FileInfo(voice).Length;
-                CoreWebView2SharedBuffer outBuf = Program.Env.CreateSharedBuffer((ulong)n);
+                outBuf = Program.Env.CreateSharedBuffer((ulong)n);
                 using (FileStream fs = new FileStream(voice, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))
                 using (Stream os = outBuf.OpenStream())
                     fs.CopyTo(os, 1 << 20);
@@ -500,6 +501,7 @@ internal static class Splitter {
                     Json.Serialize(new Dictionary<string, object> { { "type", "split" }, { "cmd", "result" }, { "id", jid }, { "device", device }, { "seconds", seconds } }));
                 return;
             } catch (Exception e) {
+                if (outBuf != null && outBuf != lastOut) outBuf.Dispose();
                 j.Error = "Couldn’t hand the result back (" + e.Message + ").";
             }
         }
