@@ -154,7 +154,7 @@ static class SplitMain {
         else { passes.Add("0"); if (hq) passes.Add("n"); }      // 0 = plain pass, n = sign flip
         using (var model = new Model(modelPath)) {
             int total = L.Length;
-            float[] accV = new float[total], accM = new float[total];
+            float[] accL = new float[total], accR = new float[total];
             // If a pass has several of h, q and t, the first in that order wins. The offsets are
             // 128992, 64496 and 193488 samples.
             var chunksPerPass = passes.Select(p => Chunks(total, p.Contains("h") ? Stride / 2
@@ -167,11 +167,11 @@ static class SplitMain {
             for (int v = 0; v < passes.Count; v++) {
                 bool swap = passes[v].Contains("s");
                 bool flip = passes[v].Contains("n");
-                var sumV = new float[total]; var sumM = new float[total]; var weight = new double[total];
+                var sumL = new float[total]; var sumR = new float[total]; var weight = new double[total];
                 foreach (int start in chunksPerPass[v]) {
-                    // A swap pass feeds R as left. RunChunk swaps the outputs back, so sumV and
-                    // sumM stay in the song's left/right order.
-                    model.RunChunk(swap ? R : L, swap ? L : R, start, swap, flip, sumV, sumM, weight);
+                    // A swap pass feeds R as left. RunChunk swaps the outputs back, so sumL and
+                    // sumR stay in the song's left/right order.
+                    model.RunChunk(swap ? R : L, swap ? L : R, start, swap, flip, sumL, sumR, weight);
                     step++;
                     Say("PROGRESS " + (100.0 * step / totalSteps).ToString("0.0", CultureInfo.InvariantCulture));
                 }
@@ -180,30 +180,30 @@ static class SplitMain {
                     double w = weight[i];
                     // w is never zero here, because the windows cover every sample and the tent is
                     // positive everywhere.
-                    accV[i] += (float)(sumV[i] / w / passes.Count);
-                    accM[i] += (float)(sumM[i] / w / passes.Count);
+                    accL[i] += (float)(sumL[i] / w / passes.Count);
+                    accR[i] += (float)(sumR[i] / w / passes.Count);
                 }
             }
             if (origRate != SR) {
                 // Both channels are cut to the source's length; the resampled lengths otherwise
                 // differ by a sample or two.
-                accV = Fit(Resampler.Convert(accV, SR, origRate), len);
-                accM = Fit(Resampler.Convert(accM, SR, origRate), len);
+                accL = Fit(Resampler.Convert(accL, SR, origRate), len);
+                accR = Fit(Resampler.Convert(accR, SR, origRate), len);
             }
-            // accV and accM hold the vocal estimate's left and right channels. A mono source gets
+            // accL and accR hold the vocal estimate's left and right channels. A mono source gets
             // their mean. The music is the source minus the vocals, so the two stems add up to the
             // input exactly.
             float[][] outV = new float[ch][], outM = new float[ch][];
             for (int c = 0; c < ch; c++) {
-                var v1 = new float[len]; var m1 = new float[len];
+                var vocal = new float[len]; var music = new float[len];
                 var original = wav[c];
                 for (int i = 0; i < len; i++) {
-                    float sv = ch == 1 ? 0.5f * (accV[i] + accM[i])
-                                       : (c == 0 ? accV[i] : accM[i]);
-                    v1[i] = sv;
-                    m1[i] = original[i] - sv;
+                    float sv = ch == 1 ? 0.5f * (accL[i] + accR[i])
+                                       : (c == 0 ? accL[i] : accR[i]);
+                    vocal[i] = sv;
+                    music[i] = original[i] - sv;
                 }
-                outV[c] = v1; outM[c] = m1;
+                outV[c] = vocal; outM[c] = music;
             }
             Wav.WriteFloat(outVocals, outV, origRate);
             Wav.WriteFloat(outMusic, outM, origRate);
@@ -264,7 +264,7 @@ sealed class Model : IDisposable {
         // rising to exactly 1 at 171989 and 171990. So every sample a window covers gets a nonzero
         // weight, which the division in Separate depends on.
         for (int i = 0; i < SEG; i++)
-            weight[i] = (float)(i < rampLen ? i + 1 : SEG - i) / (float)rampLen;
+            weight[i] = (float)(i < rampLen ? i + 1 : SEG - i) / rampLen;
 
         if (!File.Exists(modelPath))
             throw new Exception("The voice model isn't downloaded yet.");
@@ -306,19 +306,18 @@ sealed class Model : IDisposable {
         if (negate) for (int i = 0; i < inBuf.Length; i++) inBuf[i] = -inBuf[i];
         Run();
         // output is [stem, channel, time] flattened; the vocal stem starts at VOCALS * 2 * SEG
-        int o = VocalsOffset;
         float sign = negate ? -1f : 1f;
         // Only positions inside the song are accumulated; padded positions are dropped, so they
         // add no weight.
         for (int i = intoIn; i < intoOut; i++) {
             int s = i - start;                              // 0 .. SEG-1
             float w = weight[s];
-            float m1 = sign * outBuf[o + s];
-            float m2 = sign * outBuf[o + SEG + s];
+            float vocalL = sign * outBuf[VocalsOffset + s];
+            float vocalR = sign * outBuf[VocalsOffset + SEG + s];
             if (swapBack) {
-                float t = m1; m1 = m2; m2 = t;
+                float t = vocalL; vocalL = vocalR; vocalR = t;
             }
-            accL[i] += m1 * w; accR[i] += m2 * w; accW[i] += w;
+            accL[i] += vocalL * w; accR[i] += vocalR * w; accW[i] += w;
         }
     }
 
