@@ -418,8 +418,7 @@ internal static class Splitter {
             SynchronizationContext ui = SynchronizationContext.Current;
             Process p = new Process { StartInfo = psi, EnableRaisingEvents = true };
             p.OutputDataReceived += delegate (object s, DataReceivedEventArgs e) {
-                string l = e.Data;
-                if (l != null) Line(j, l, ui);
+                if (e.Data != null) Line(j, e.Data, ui);
             };
             // Standard error is read and thrown away so the redirected pipe is always drained and
             // a chatty engine can never stall on a full pipe.
@@ -491,14 +490,11 @@ internal static class Splitter {
 
                 // Finish runs before the buffer is posted so that job is already null when the
                 // page answers with "release", which is ignored while a job is set.
-                double jid = j.Id;
-                string device = j.Device;
-                double seconds = j.Seconds;
                 Finish(j);
                 lastOut = outBuf;
-                lastOutId = jid;
+                lastOutId = j.Id;
                 core.PostSharedBufferToScript(outBuf, CoreWebView2SharedBufferAccess.ReadOnly,
-                    Json.Serialize(new Dictionary<string, object> { { "type", "split" }, { "cmd", "result" }, { "id", jid }, { "device", device }, { "seconds", seconds } }));
+                    Json.Serialize(new Dictionary<string, object> { { "type", "split" }, { "cmd", "result" }, { "id", j.Id }, { "device", j.Device }, { "seconds", j.Seconds } }));
                 return;
             } catch (Exception e) {
                 if (outBuf != null && outBuf != lastOut) outBuf.Dispose();
@@ -516,9 +512,8 @@ internal static class Splitter {
             try { if (File.Exists(OkFile)) File.Delete(OkFile); } catch { }
             msg = "The voice model couldn’t be loaded (it may be damaged). Try again: Britetix checks it and downloads it fresh if it is.";
         }
-        double jid2 = j.Id;
         Finish(j);
-        Say("error", new Dictionary<string, object> { { "id", jid2 }, { "message", msg } });
+        Say("error", new Dictionary<string, object> { { "id", j.Id }, { "message", msg } });
     }
 
     static void Finish(Job j) {
