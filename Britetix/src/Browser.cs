@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -114,7 +115,7 @@ internal class PopupForm : Form {
     public readonly WebView2 Web = new WebView2();
     public PopupForm(CoreWebView2WindowFeatures f) {
         Text = "Britetix";
-        try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch {}
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
         BackColor = Color.FromArgb(0x1C, 0x1C, 0x1E);
         StartPosition = FormStartPosition.Manual;
         // Without size hints the popup is 800x420 at the cursor; the 360x200 minimum also applies
@@ -127,8 +128,8 @@ internal class PopupForm : Form {
         // corner of the cursor's screen.
         Location = p;
         // keep on-screen
-        if (!System.Linq.Enumerable.Any(System.Windows.Forms.Screen.AllScreens, s => s.WorkingArea.Contains(Location)))
-            Location = System.Windows.Forms.Screen.FromPoint(System.Windows.Forms.Cursor.Position).WorkingArea.Location;
+        if (!Screen.AllScreens.Any(s => s.WorkingArea.Contains(Location)))
+            Location = Screen.FromPoint(Cursor.Position).WorkingArea.Location;
         Web.Dock = DockStyle.Fill;
         Web.DefaultBackgroundColor = BackColor;
         Controls.Add(Web);
