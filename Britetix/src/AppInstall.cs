@@ -1,18 +1,9 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Net.Http;
 using System.Windows.Forms;
 using System.Diagnostics;
-using System.Linq;
 using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Security.Cryptography;
-using System.Media;
-using System.Web.Script.Serialization;
-using System.Drawing.Imaging;
-using System.IO.Compression;
 
 // How an installed copy of Volanian appears in Settings > Apps, and how it is removed again.
 // Windows reads the entry straight out of the per-user "Uninstall" key in HKCU.

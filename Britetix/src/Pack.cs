@@ -4,11 +4,10 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 
 /// <summary>
-/// Reads and serves the encrypted asset box Volanian.pack.
+/// Reads and serves the encrypted asset box Britetix.pack.
 /// The pack is authenticated, decrypted and served from memory, so its assets are never
 /// written to disk.
 /// </summary>

@@ -6,13 +6,13 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 
+/// <summary>
 /// In-app updates: Britetix checks for a newer version, downloads it, and
 /// copies the changed files over the install while it keeps running. Only the
 /// program folder (js/, css/, tools/, assets/, version.json, Britetix.exe)
