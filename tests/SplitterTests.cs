@@ -41,7 +41,7 @@ public class SplitterTests : AppTest
             App.Wait("\"state\":\"cancelled\"");
             App.Page(new { type = "split", cmd = "status" });
             string status = App.Wait("\"cmd\":\"status\"");
-            Assert.Contains("\"engine\":true,\"model\":false,\"size\":316446953,\"partial\":" + new FileInfo(Part).Length + ",\"downloading\":false,\"busy\":false", status);
+            Assert.Contains("\"engine\":true,\"model\":false,\"size\":" + Splitter.ModelSize + ",\"partial\":" + new FileInfo(Part).Length + ",\"downloading\":false,\"busy\":false", status);
         }
         finally { server.Kill(); }
     }
