@@ -305,13 +305,13 @@ sealed class Model : IDisposable {
         }
         if (negate) for (int i = 0; i < inBuf.Length; i++) inBuf[i] = -inBuf[i];
         Run();
-        // output is [stem, channel, time] flattened; the vocal stem starts at VOCALS * 2 * SEG
         float sign = negate ? -1f : 1f;
         // Only positions inside the song are accumulated; padded positions are dropped, so they
         // add no weight.
         for (int i = intoIn; i < intoOut; i++) {
             int s = i - start;                              // 0 .. SEG-1
             float w = weight[s];
+            // output is [stem, channel, time] flattened; the vocal stem starts at VOCALS * 2 * SEG
             float vocalL = sign * outBuf[VocalsOffset + s];
             float vocalR = sign * outBuf[VocalsOffset + SEG + s];
             if (swapBack) {
